@@ -6,8 +6,8 @@ namespace UltimateChickenSpider;
 public static class ResourceUtils
 {
 #pragma warning disable CS0618
-    internal static Sprite LoadSpriteResource(string spritePath, FilterMode filterMode = FilterMode.Bilinear, Vector4 border = default, float ppu = 100f)
-        => LoadSpriteResource(spritePath, new Vector2(0.5f, 0.5f), filterMode, border, ppu);
+    internal static Sprite LoadSpriteResource(string spritePath, FilterMode filterMode = FilterMode.Bilinear, Vector4 border = default, float scale = 100f)
+        => LoadSpriteResource(spritePath, new Vector2(0.5f, 0.5f), filterMode, border, scale);
     
     private static Sprite LoadSpriteResource(string spritePath, Vector2 pivot, FilterMode filterMode = FilterMode.Bilinear, Vector4 border = default, float ppu = 100f)
     {
