@@ -72,6 +72,7 @@ public class GameManager : MonoBehaviour
         hero.SceneInit();
         var entry = FindTransitionPoint(info.EntryGateName, SceneManager.GetActiveScene(), true);
         if (entry) hero.transform.position = entry.transform.position;
+        hero.acceptingInput = !hero.cState.dead;
         cameraCtrl.isGameplayScene = true;
     }
 

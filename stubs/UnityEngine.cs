@@ -503,7 +503,7 @@ namespace UnityEngine
         public static float deltaTime = 1 / 60f, time;
     }
 
-    /// <summary>Unity's seeded xorshift128 generator: the same seed repeats the same draws.</summary>
+    /// <summary>A seeded xorshift128 generator: the same seed repeats the same draws.</summary>
     public static class Random
     {
         private static uint _x, _y, _z, _w;
@@ -512,10 +512,15 @@ namespace UnityEngine
 
         public static void InitState(int seed)
         {
-            _x = (uint)seed;
-            _y = _x * 1812433253 + 1;
-            _z = _y * 1812433253 + 1;
-            _w = _z * 1812433253 + 1;
+            ulong state = (uint)seed;
+            uint Mix()
+            {
+                var r = state += 0x9E3779B97F4A7C15;
+                r = (r ^ (r >> 30)) * 0xBF58476D1CE4E5B9;
+                r = (r ^ (r >> 27)) * 0x94D049BB133111EB;
+                return (uint)(r ^ (r >> 31));
+            }
+            (_x, _y, _z, _w) = (Mix(), Mix(), Mix(), Mix());
         }
 
         private static uint Next()

@@ -22,7 +22,7 @@ public class Pool : IPoolElement
         foreach (var element in _elements)
         {
             random -= element.GetWeight();
-            if (random > 0) continue;
+            if (random >= 0) continue;
             return element.Generate(Random.RandomRangeInt(0, int.MaxValue));
         }
         return null;
