@@ -196,10 +196,13 @@ public class JobTests
     [Fact]
     public void Disconnect_EndsTheMatchAndClosesThePanels()
     {
-        Start();
+        ToRace();
+        WalkToEnd();
+        OthersReport();
+        RunUntil(() => GameObject.Find("User Info"));
         Net.Disconnect();
         Assert.False(UcsEditManager.IsPlaying || UcsEditManager.IsEditing);
-        Assert.Null(GameObject.Find("Selector"));
+        Assert.Null(GameObject.Find("User Info"));
     }
 
     [Fact]
@@ -221,7 +224,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Protection_NoDamageWhileEditingFlyFasterWithDash()
+    public void Protection_NoDamageWhileEditingOrSpectatingFlyFasterWithDash()
     {
         Start();
         HeroController.instance.TakeDamage(1);
@@ -238,5 +241,14 @@ public class JobTests
         }
         Assert.InRange(Fly(false), 19.5f, 20.5f);
         Assert.InRange(Fly(true), 34.5f, 36f);
+
+        Say("/ucs stop");
+        ToRace();
+        UcsConfig.CurrentSettings.deathType = UcsConfig.DeathType.Damage;
+        HeroController.instance.TakeDamage(1);
+        RunUntil(() => UcsEditManager.IsSpectating);
+        HeroController.instance.TakeDamage(1);
+        HeroController.instance.TakeDamage(1, hazard: true);
+        Assert.Equal(PlayerData.instance.maxHealth - 1, PlayerData.instance.health);
     }
 }
