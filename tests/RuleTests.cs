@@ -24,7 +24,7 @@ public class RuleTests
     [InlineData(UcsConfig.DeathType.Hazard, 1, false, false)]
     [InlineData(UcsConfig.DeathType.Hazard, 1, true, true)]
     [InlineData(UcsConfig.DeathType.Death, 1, true, false)]
-    [InlineData(UcsConfig.DeathType.Death, 5, false, true)]
+    [InlineData(UcsConfig.DeathType.Hazard, 5, false, true)]
     public void Died_EndsTheRoundByTheDeathTypeSetting(UcsConfig.DeathType setting, int damage, bool hazard, bool ends)
     {
         ToRace();
@@ -36,16 +36,20 @@ public class RuleTests
     [Fact]
     public void Died_IgnoredOutsideAMatchWhileEditingAndOnceTheRoundIsOver()
     {
-        UcsConfig.CurrentSettings.deathType = UcsConfig.DeathType.Damage;
-        PlayerData.instance.TakeHealth(1, false, false);
+        void Hit()
+        {
+            UcsConfig.CurrentSettings.deathType = UcsConfig.DeathType.Damage;
+            PlayerData.instance.TakeHealth(1, false, false);
+        }
+        Hit();
         Assert.False(UcsEditManager.RoundOver);
         Start();
-        PlayerData.instance.TakeHealth(1, false, false);
+        Hit();
         Assert.False(UcsEditManager.RoundOver);
         Say("/ucs stop");
         ToRace();
         WalkToEnd();
-        PlayerData.instance.TakeHealth(1, false, false);
+        Hit();
         Engine.Run(.5f);
         Assert.True(UcsEditManager.DidWin);
     }
