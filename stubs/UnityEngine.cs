@@ -34,7 +34,11 @@ namespace UnityEngine
             foreach (var b in Behaviours.ToArray())
             {
                 if (!b || !b.enabled || !b.gameObject.activeInHierarchy) continue;
-                if (!b.started) Send(b, "Start", b.started = true);
+                if (!b.started)
+                {
+                    b.started = true;
+                    Send(b, "Start");
+                }
                 if (b && b.enabled && b.gameObject.activeInHierarchy) Send(b, "Update");
             }
             CheckTriggers();
@@ -92,7 +96,11 @@ namespace UnityEngine
             {
                 if (active)
                 {
-                    if (!b.awoken) Send(b, "Awake", b.awoken = true);
+                    if (!b.awoken)
+                    {
+                        b.awoken = true;
+                        Send(b, "Awake");
+                    }
                     if (b && b.enabled) Send(b, "OnEnable");
                 }
                 else if (b.awoken && b.enabled)
@@ -233,7 +241,8 @@ namespace UnityEngine
             var c = Attach((Component)Activator.CreateInstance(type));
             if (c is MonoBehaviour b && activeInHierarchy)
             {
-                Engine.Send(b, "Awake", b.awoken = true);
+                b.awoken = true;
+                Engine.Send(b, "Awake");
                 if (b) Engine.Send(b, "OnEnable");
             }
             return c;

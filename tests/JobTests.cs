@@ -96,10 +96,7 @@ public class JobTests
     public void Place_ClickPlacesForEveryoneThenRaceBegins()
     {
         Start();
-        var mine = Slots().First(s => s.Target is PlaceableObject);
-        Pick(mine);
-        OthersPick(mine);
-        RunUntil(() => GameObject.Find("[UCS] Cursor"));
+        var mine = PickAll();
         MouseAt(6, 4);
         Press(KeyCode.Mouse0);
         Engine.Frame();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Architect.Content.Custom;
+using Architect.Objects.Placeable;
 using Newtonsoft.Json;
 using SSMP.Internal.Packet;
 using SSMP.Networking.Packet;
@@ -129,7 +130,7 @@ public class RuleTests
     public void Server_FinishesOnlyOnceEveryoneActedAndEchoesNoCursorToItsSender()
     {
         Start();
-        var mine = Slots().First(s => s.Target is Architect.Objects.Placeable.PlaceableObject);
+        var mine = Slots().First(s => s.Target is PlaceableObject);
         Pick(mine);
         Net.Send(Bob, PacketId.DidSelect, new PickObjectPacket { Index = Slots()[0].index });
         Engine.Frame();
@@ -161,15 +162,8 @@ public class RuleTests
     {
         Start();
         Say("/ucs extend -25");
-        var mine = Slots().First(s => s.Target is Architect.Objects.Placeable.PlaceableObject);
-        Pick(mine);
-        OthersPick(mine);
-        RunUntil(() => GameObject.Find("[UCS] Cursor"));
-        MouseAt(6, 4);
-        Press(KeyCode.Mouse0);
-        OthersPlace();
-        RunUntil(() => !UcsEditManager.IsEditing);
-        Engine.Run(1.2f);
+        PickAll();
+        PlaceAllAndRace();
         WalkToEnd();
         OthersReport();
         Assert.True(Last<RoundCompletePacket>(Bob) is { Over: true });
@@ -207,10 +201,7 @@ public class RuleTests
         Assert.True(range.WithinRange(new(14.5f, 0)));
         Assert.False(range.WithinRange(new(14.51f, 0)));
         Start();
-        var mine = Slots().First(s => s.Target is Architect.Objects.Placeable.PlaceableObject);
-        Pick(mine);
-        OthersPick(mine);
-        RunUntil(() => GameObject.Find("[UCS] Cursor"));
+        PickAll();
         MouseAt(14.9f, 0);
         Press(KeyCode.Mouse0);
         Engine.Run(.05f);

@@ -129,19 +129,31 @@ public static class World
         Engine.Frame();
     }
 
-    /// <summary>Every player picks and places; returns once the race is on.</summary>
-    public static void ToRace()
+    /// <summary>Ada clicks a slot holding an object and the others pick theirs; returns Ada's slot once her cursor shows.</summary>
+    public static UcsEditorUI.ImageSelector PickAll()
     {
-        Start();
         var mine = Slots().First(s => s.Target is PlaceableObject);
         Pick(mine);
         OthersPick(mine);
         RunUntil(() => GameObject.Find("[UCS] Cursor"));
+        return mine;
+    }
+
+    /// <summary>Every player places; returns once the race is on.</summary>
+    public static void PlaceAllAndRace()
+    {
         MouseAt(6, 4);
         Press(KeyCode.Mouse0);
         OthersPlace();
         RunUntil(() => !UcsEditManager.IsEditing);
         Engine.Run(1.2f);
+    }
+
+    public static void ToRace()
+    {
+        Start();
+        PickAll();
+        PlaceAllAndRace();
     }
 
     public static void OthersReport(bool bobWon = false)
