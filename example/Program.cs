@@ -23,7 +23,7 @@ Chainloader.Load(typeof(UltimateChickenSpiderPlugin).Assembly, typeof(GameManage
 // The level as a user saved it in the editor: a Starting Point and, 12 units on, an End Point.
 LevelLoader.Save(scene, new LevelData([Place("ucs_start", new(0, 0, 0)), Place("ucs_end", new(12, 0, 0))], [], [], []));
 GameManager.Boot(scene);
-Account.CurrentUserInfo = new() { Username = "Ada", PfpUrl = picture };
+Account.CurrentUserInfo = new() { PfpUrl = picture };
 var net = NetHost.Start("Ada");
 var bob = net.Connect("Bob", scene);
 bob.PlayerContainer.transform.position = new(4, 0, 0);

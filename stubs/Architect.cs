@@ -113,7 +113,6 @@ namespace Architect.Objects.Categories
     {
         private readonly List<SelectableObject> _objects = [];
         public string Name => name;
-        public int Priority => priority;
 
         public void Add(SelectableObject obj)
         {
@@ -178,8 +177,6 @@ namespace Architect.Content.Custom
 {
     public class CustomObject(string name, string id, GameObject prefab, string description) : PlaceableObject(name, id, prefab)
     {
-        public string Description => description;
-
         public CustomObject WithConfigGroup(List<ConfigType> group)
         {
             ConfigGroup = group;
@@ -257,13 +254,8 @@ namespace Architect.Config.Types
 
     public class ChoiceConfigType(string name, string id, Action<GameObject, ConfigValue<int>> apply) : ConfigType<int>(name, id, apply)
     {
-        public string[] Options { get; private set; } = [];
-
-        public ChoiceConfigType WithOptions(params string[] options)
-        {
-            Options = options;
-            return this;
-        }
+        /// <summary>The option names only label the editor's choices, which nothing here shows.</summary>
+        public ChoiceConfigType WithOptions(params string[] options) => this;
     }
 }
 
@@ -450,7 +442,7 @@ namespace Architect.Sharer.States
     {
         public class UserInfo
         {
-            public string Username, PfpUrl;
+            public string PfpUrl;
         }
 
         public static UserInfo CurrentUserInfo;

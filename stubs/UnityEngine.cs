@@ -627,11 +627,11 @@ namespace UnityEngine
             var block = 1 << miplevel;
             int w = Math.Max(1, width / block), h = Math.Max(1, height / block);
             var result = new Color[w * h];
+            var n = _pixels.Length / (float)result.Length;
             for (var i = 0; i < _pixels.Length; i++)
             {
                 var target = Math.Min(i / width / block, h - 1) * w + Math.Min(i % width / block, w - 1);
                 var p = _pixels[i];
-                float n = _pixels.Length / (float)result.Length;
                 result[target] = new(result[target].r + p.r / n, result[target].g + p.g / n, result[target].b + p.b / n,
                     result[target].a + p.a / n);
             }
