@@ -618,7 +618,7 @@ public static class UcsEditorUI
     // The tint is cleared so the placeholder shows in its own colours.
     apply.color = Color.white;
 
-    var www = UnityWebRequestTexture.GetTexture(url);
+    using var www = UnityWebRequestTexture.GetTexture(url);
     www.timeout = 30;
     yield return www.SendWebRequest();
 
@@ -693,7 +693,7 @@ public static class UcsEditorUI
             RotationGroup.Diagonal => 45,
             _ => 0
           };
-        else return;
+        else add = 0;
 
         // Shift reverses the direction.
         if (Input.GetKey(KeyCode.LeftShift)) add = -add;

@@ -805,7 +805,7 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError }
 
@@ -813,6 +813,8 @@ namespace UnityEngine.Networking
         public int timeout;
         public Result result { get; private set; }
         internal byte[] data;
+
+        public void Dispose() => data = null;
 
         /// <summary>Reads file and http URLs; the download finishes before the yield resumes.</summary>
         public YieldInstruction SendWebRequest()

@@ -97,9 +97,13 @@ public class JobTests
     {
         Start();
         var mine = PickAll();
+        // A stepwise turn while the rotate key stays held: the cursor still follows and clicks.
+        Input.SetKey(KeyCode.R, true);
         MouseAt(6, 4);
         Press(KeyCode.Mouse0);
+        Input.SetKey(KeyCode.R, false);
         Engine.Frame();
+        Assert.Equal(90f, UcsEditorUI.CursorRot);
         var placed = UcsEditManager.CurrentEdits.Placements.Single();
         Assert.Equal(Last<PlacePacket>(Bob).Data, Json(placed));
         Assert.NotNull(GameObject.Find($"{mine.Target.GetName()} ({placed.ID})"));

@@ -304,7 +304,7 @@ public class UcsClientAddon : ClientAddon
 
             _playerIndex -= 1;
 
-        } while (_playerIndex > 0);
+        } while (_playerIndex >= 0);
 
         return UcsObjects.StartPos;
     }
