@@ -30,7 +30,7 @@ public class UcsClientAddon : ClientAddon
     public static IClientApi ClientApi;
     
     private static IClientAddonNetworkSender<PacketId> _networkSender;
-    private static readonly ObjectPlacement.ObjectPlacementConverter Opc = new();
+    private static readonly ObjectPlacement.ObjectPlacementConverter PlacementConverter = new();
 
     public override uint ApiVersion => 1;
 
@@ -58,16 +58,16 @@ public class UcsClientAddon : ClientAddon
 
         // A packet with Complete unset is a request, answered with this client's personal settings
         // and Complete set. A packet with Complete set carries the settings every client adopts.
-        // The casts rely on UcsConfig's string conversion operators.
+        // The assignments rely on UcsConfig's string conversion operators.
         receiver.RegisterPacketHandler<GameInfoPacket>(PacketId.GameInfo, packet =>
         {
             if (packet.Complete)
             {
-                UcsConfig.CurrentSettings = (UcsConfig)packet.Config;
+                UcsConfig.CurrentSettings = packet.Config;
                 return;
             }
             
-            packet.Config = (string)UcsConfig.PersonalSettings;
+            packet.Config = UcsConfig.PersonalSettings;
             packet.WinPoints = UcsConfig.PersonalSettings.winPoints;
             packet.FirstPoints = UcsConfig.PersonalSettings.firstPoints;
             packet.TargetPoints = UcsConfig.PersonalSettings.targetPoints;
@@ -211,7 +211,7 @@ public class UcsClientAddon : ClientAddon
             }
             else
             {
-                var placement = JsonConvert.DeserializeObject<ObjectPlacement>(data.Data, Opc);
+                var placement = JsonConvert.DeserializeObject<ObjectPlacement>(data.Data, PlacementConverter);
 
                 placement.PlaceGhost(default, true);
                 UcsEditManager.CurrentEdits.Placements.Add(placement);
@@ -242,7 +242,7 @@ public class UcsClientAddon : ClientAddon
         // only the placement ID.
         _networkSender.SendSingleData(PacketId.DidPlace, new PlacePacket
         {
-            Data = JsonConvert.SerializeObject(placement, Opc)
+            Data = JsonConvert.SerializeObject(placement, PlacementConverter)
         });
     }
 
@@ -309,7 +309,7 @@ public class UcsClientAddon : ClientAddon
         return UcsObjects.StartPos;
     }
     
-    protected override string Name => "UltimateChickenSpider";
+    protected override string Name => UltimateChickenSpiderPlugin.Name;
     protected override string Version => UltimateChickenSpiderPlugin.Version;
     
     public override bool NeedsNetwork => true;
@@ -327,10 +327,10 @@ public class UcsClientAddon : ClientAddon
             // The timestamp has one-second resolution, so two dumps in the same second write to
             // the same folder and file.
             var time = DateTime.Now.ToString("yy-MM-dd-HH-mm-ss");
-            var missedDeath = dataPath + time + "/";
-            Directory.CreateDirectory(missedDeath);
+            var dumpPath = dataPath + time + "/";
+            Directory.CreateDirectory(dumpPath);
 
-            File.WriteAllText(missedDeath + GameManager.instance.sceneName + ".architect.json",
+            File.WriteAllText(dumpPath + GameManager.instance.sceneName + ".architect.json",
                 JsonConvert.SerializeObject(UcsEditManager.CurrentEdits));
         }
     }

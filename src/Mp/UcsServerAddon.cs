@@ -134,7 +134,7 @@ public class UcsServerAddon : ServerAddon
         });
     }
 
-    protected override string Name => "UltimateChickenSpider";
+    protected override string Name => UltimateChickenSpiderPlugin.Name;
     protected override string Version => UltimateChickenSpiderPlugin.Version;
 
     public override bool NeedsNetwork => true;
