@@ -13,7 +13,7 @@ public static class UcsRoundManager
         // Runs the original first, then reports damage; Died drops hits that should not end the
         // round.
         HookUtils.Hook(typeof(PlayerData), nameof(PlayerData.TakeHealth),
-            new System.Action<Action<PlayerData, int, bool, bool>, PlayerData, int, bool, bool>((orig, self, amount, hasBlue, breakMask) =>
+            new Action<Action<PlayerData, int, bool, bool>, PlayerData, int, bool, bool>((orig, self, amount, hasBlue, breakMask) =>
             {
                 orig(self, amount, hasBlue, breakMask);
                 Died(UcsConfig.DeathType.Damage);
@@ -25,7 +25,7 @@ public static class UcsRoundManager
         };
         // Freezing is always disabled while spectating. Otherwise the original result applies only
         // outside a live race or while editing.
-        HookUtils.Hook(typeof(AbilityObjects), "ShouldDisableFreezing", new System.Func<Func<bool>, bool>((orig) =>
+        HookUtils.Hook(typeof(AbilityObjects), "ShouldDisableFreezing", new Func<Func<bool>, bool>((orig) =>
                 UcsEditManager.IsSpectating ||
                 orig() && (!UcsEditManager.IsPlaying || UcsEditManager.IsEditing)));
     }
