@@ -19,8 +19,8 @@ public static class UcsCursorManager
     /// <summary>
     /// The preview's renderers, which the safe-range check measures.
     /// </summary>
-    public static MeshRenderer[] Mrs = [];
-    public static SpriteRenderer[] Srs = [];
+    public static MeshRenderer[] MeshRenderers = [];
+    public static SpriteRenderer[] SpriteRenderers = [];
 
     /// <summary>
     /// The preview's tint; null while the cursor is the eraser.
@@ -68,8 +68,8 @@ public static class UcsCursorManager
                 _preview = _cursor;
             }
 
-            Mrs = _preview.GetComponentsInChildren<MeshRenderer>();
-            Srs = _preview.GetComponentsInChildren<SpriteRenderer>();
+            MeshRenderers = _preview.GetComponentsInChildren<MeshRenderer>();
+            SpriteRenderers = _preview.GetComponentsInChildren<SpriteRenderer>();
         }
 
         _cursor.transform.SetRotation2D(UcsEditorUI.CursorRot);

@@ -68,7 +68,7 @@ public static class UcsEditorUI
   /// <summary>
   /// Handles object UI element selection and preview.
   /// </summary>
-  public class ImageSelector : MonoBehaviour, IPointerClickHandler, IEventSystemHandler, IPointerEnterHandler,
+  public class ImageSelector : MonoBehaviour, IPointerClickHandler, IPointerEnterHandler,
     IPointerExitHandler
   {
     public Vector2 generalPos, targetPos;
@@ -113,7 +113,7 @@ public static class UcsEditorUI
       OnPointerExit(null);
     }
 
-    public void OnPointerEnter(PointerEventData a)
+    public void OnPointerEnter(PointerEventData eventData)
     {
       if (time < 3)
       {
@@ -126,7 +126,7 @@ public static class UcsEditorUI
       _namePreview!.gameObject.SetActive(true);
     }
 
-    public void OnPointerExit(PointerEventData a)
+    public void OnPointerExit(PointerEventData eventData)
     {
       _in = false;
       if (time < 3) return;
@@ -438,7 +438,7 @@ public static class UcsEditorUI
       selector.Target = selectable;
 
       // The coroutine waits here until the object is loaded, so its UI sprite is available below.
-      if (selectable is PlaceableObject { Loaded: false } obj) yield return selectable.EnsureLoaded();
+      if (selectable is PlaceableObject { Loaded: false }) yield return selectable.EnsureLoaded();
 
       img.sprite = selectable.GetUISprite();
 
@@ -465,7 +465,7 @@ public static class UcsEditorUI
         }
 
       // also add preset rotation
-      if (selectable is PlaceableObject obj2) rot += obj2.Rotation + obj2.ChildRotation + obj2.Tk2dRotation;
+      if (selectable is PlaceableObject obj) rot += obj.Rotation + obj.ChildRotation + obj.Tk2dRotation;
 
       img.transform.SetRotationZ(rot);
 
@@ -533,11 +533,11 @@ public static class UcsEditorUI
     var obj = new GameObject($"[Architect] Foreign Cursor ({id})");
     Object.DontDestroyOnLoad(obj);
 
-    var outline = obj.AddComponent<UcsForeignCursor>();
-    outline.renderer = obj.AddComponent<SpriteRenderer>();
-    outline.renderer.color = new(.2f, .8f, 1, .6f);
+    var cursor = obj.AddComponent<UcsForeignCursor>();
+    cursor.renderer = obj.AddComponent<SpriteRenderer>();
+    cursor.renderer.color = new(.2f, .8f, 1, .6f);
 
-    ForeignCursors[id] = outline;
+    ForeignCursors[id] = cursor;
   }
 
   /// <summary>
@@ -571,21 +571,21 @@ public static class UcsEditorUI
     {
       if (i < userInfo.Count)
       {
-        var name = userInfo[i];
+        var user = userInfo[i];
 
         var info = InfoLines[i];
         info.gameObject.SetActive(true);
-        info.userText.text = name.name;
+        info.userText.text = user.name;
 
         var target = UcsConfig.CurrentSettings!.targetPoints;
 
-        info.scoreText.text = $"{name.points} / {target}";
-        info.newsText.text = name.news;
+        info.scoreText.text = $"{user.points} / {target}";
+        info.newsText.text = user.news;
 
         // The bar width scales with progress: 3 of 10 points gives 640 × 3 / 10 = 192 of 640.
-        info.score.rectTransform.sizeDelta = new(640f * name.points / target, 80);
+        info.score.rectTransform.sizeDelta = new(640f * user.points / target, 80);
 
-        DoGetSprite(name.pic, info.img, info.score);
+        DoGetSprite(user.pic, info.img, info.score);
       }
       else InfoLines[i].gameObject.SetActive(false);
     }
@@ -697,12 +697,12 @@ public static class UcsEditorUI
 
         // Shift reverses the direction.
         if (Input.GetKey(KeyCode.LeftShift)) add = -add;
-        var new2 = CursorRot + add;
+        var newRot = CursorRot + add;
 
         // this is a known issue with rigg group objects
-        if (rotGroup == RotationGroup.RiggF && Mathf.Approximately(new2, 180.0f)) new2 = 270;
+        if (rotGroup == RotationGroup.RiggF && Mathf.Approximately(newRot, 180.0f)) newRot = 270;
 
-        CursorRot = new2;
+        CursorRot = newRot;
         RefreshCursor();
       }
 
@@ -718,11 +718,11 @@ public static class UcsEditorUI
       if (!UcsEditManager.IsEditing) gameObject.SetActive(false);
 
       // send cursor info to other players
-      var id = _currentObject is PlaceableObject obj2 ? obj2.GetId() : "eraser";
+      var id = obj != null ? obj.GetId() : "eraser";
       UcsClientAddon.SendCursorInfo(id, transform.GetRotation2D(), transform.position, transform.localScale);
 
       // Anything other than a PlaceableObject, including null, is handled as the eraser.
-      if (_currentObject is not PlaceableObject ph)
+      if (_currentObject is not PlaceableObject placeable)
       {
         // eraser handling
         // highlight object
@@ -752,11 +752,11 @@ public static class UcsEditorUI
       {
         var pos = EditManager.GetWorldPos(Input.mousePosition);
         // Depth comes from the object, not from the mouse.
-        pos.z = ph.ZPosition;
+        pos.z = placeable.ZPosition;
 
         // check if touching any of the safe ranges - if so, don't place, it may be dangerous
         if (UcsObjects.SafeRanges.Any(o =>
-              UcsCursorManager.Mrs.Any(m =>
+              UcsCursorManager.MeshRenderers.Any(m =>
               {
                 // null
                 if (!m) return false;
@@ -775,7 +775,7 @@ public static class UcsEditorUI
                 if (_currentObject.GetName() == "Falling Lava") pos.y = o.transform.GetPositionY();
 
                 return o && o.WithinRange(pos);
-              }) || UcsCursorManager.Srs.Any(m =>
+              }) || UcsCursorManager.SpriteRenderers.Any(m =>
               {
                 // null
                 if (!m) return false;
@@ -803,11 +803,11 @@ public static class UcsEditorUI
         gameObject.SetActive(false);
         // The id is the first 8 characters of a new GUID plus " [UCS]". Config defaults that are
         // null are left out.
-        var placement = new ObjectPlacement(ph, pos, Guid.NewGuid().ToString().Substring(0, 8) + " [UCS]",
+        var placement = new ObjectPlacement(placeable, pos, Guid.NewGuid().ToString().Substring(0, 8) + " [UCS]",
           CursorFlipped,
           CursorRot,
           1, false, 0, [], [],
-          ph.ConfigGroup
+          placeable.ConfigGroup
             .Select(cfg => cfg.GetDefaultValue()).Where(dv => dv != null).ToArray());
 
         UcsClientAddon.DoPlace(placement);

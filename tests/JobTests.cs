@@ -89,7 +89,7 @@ public class JobTests
         Assert.All(theirs, s => Assert.False(s.gameObject.activeSelf));
         RunUntil(() => GameObject.Find("[UCS] Cursor"));
         Assert.False(Cursor.visible);
-        Assert.Contains(UcsCursorManager.Srs, r => r.sprite == ((PlaceableObject)mine.Target).GetUISprite());
+        Assert.Contains(UcsCursorManager.SpriteRenderers, r => r.sprite == ((PlaceableObject)mine.Target).GetUISprite());
     }
 
     [Fact]
